@@ -1,0 +1,30 @@
+/*
+ * Types around a package compile: the exception raised with a message on failure, the result
+ * summarizing output path, file count, sizes, elapsed time and warnings, and the options naming
+ * where output goes.
+ */
+using System.IO.Compression;
+using System.Security.Cryptography;
+using BelvoLix.Core.Model;
+
+namespace BelvoLix.Core.Packaging;
+
+public sealed class CompileException : Exception
+{
+    public CompileException(string message) : base(message) { }
+}
+
+public sealed record CompileResult(string OutputPath, int FileCount, long TotalSize,
+    long OutputSize, TimeSpan Elapsed, IReadOnlyList<string> Warnings);
+
+public sealed class CompileOptions
+{
+    /// <summary>Pasta do setup.exe gerado.</summary>
+    public required string OutputDir { get; init; }
+    public required string OutputName { get; init; }
+    /// <summary>
+    /// Optional; null leaves the stub location unset.
+    /// </summary>
+    public string? StubDirectory { get; init; }        // onde está o setup.exe
+    public string? AppVersion { get; init; }
+}
