@@ -20,8 +20,8 @@ public sealed record CompileResult(string OutputPath, int FileCount, long TotalS
 public sealed class CompileOptions
 {
     /// <summary>Pasta do setup.exe gerado.</summary>
-    public required string OutputDir { get; init; }
-    public required string OutputName { get; init; }
+    public string? OutputDir { get; init; }
+    public string? OutputName { get; init; }
     /// <summary>
     /// Optional; null leaves the stub location unset.
     /// </summary>

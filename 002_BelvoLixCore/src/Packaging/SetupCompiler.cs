@@ -117,7 +117,7 @@ public static class SetupCompiler
                 log("Comprimindo...");
                 // The archive is written through an OffsetStream anchored at payloadStart instead
                 // of directly into output.
-                using (var payload = new OffsetStream(output, payloadStart, leaveOpen: false))
+                using (var payload = new OffsetStream(output, payloadStart, null, ownsBase: false))
                 using (var zip = new ZipArchive(payload, ZipArchiveMode.Create, leaveOpen: true))
                 {
                     long done = 0;
@@ -265,7 +265,7 @@ public static class SetupCompiler
             {
                 // Keeping the relative path preserves the folder tree under dest: baseDir C:\b and
                 // file C:\b\x\y.dll become "{app}\x\y.dll".
-                string rel = Path.GetRelativePath(baseDir, file);
+                string rel = Path.GetRelativePath(baseDir, file).Replace(Path.DirectorySeparatorChar, '\\');
                 if (IsExcluded(rel, masks)) continue;
                 Add(file, dest + "\\" + rel, f);
                 matched++;
