@@ -231,6 +231,12 @@ public static class Strings
                               "This installation requires administrative privileges, which were not granted.",
                               "Esta instalación requiere privilegios de administrador, que no fueron concedidos."),
 
+        ["LangTitle"]      = ("Idioma da instalação", "Setup Language", "Idioma de instalación"),
+        ["LangPrompt"]     = ("Selecione o idioma a ser usado durante a instalação:",
+                              "Select the language to use during the installation:",
+                              "Seleccione el idioma que se usará durante la instalación:"),
+        ["OK"]             = ("OK", "OK", "Aceptar"),
+
         ["UninstShortcut"] = ("Desinstalar {0}", "Uninstall {0}", "Desinstalar {0}"),
         ["UninstAsk"]      = ("Tem certeza de que deseja remover completamente {0} e todos os seus componentes?",
                               "Are you sure you want to completely remove {0} and all of its components?",
