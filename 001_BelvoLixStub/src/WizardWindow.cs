@@ -308,7 +308,7 @@ namespace BelvoLix.Stub
                 }
             }
             catch { /* falls through to the plain text */ }
-            LicenseBox.Document = new FlowDocument(new Paragraph(new Run(m.LicenseText)));
+            LicenseBox.Document = new FlowDocument(new Paragraph(new Run(LocalText.Pick(m.LicenseText, Lang))));
         }
 
         private void LicenseChoice(object sender, RoutedEventArgs e)
