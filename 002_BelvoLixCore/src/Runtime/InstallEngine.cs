@@ -105,7 +105,6 @@ public sealed class InstallEngine
         {
             using var zip = Payload.OpenZip(request.SetupExePath, request.Payload);
 
-            Report("status.files", null, 0);
             var files = m.Files.Where(f => IsSelected(f.Component, request.Components)).ToList();
             long total = files.Sum(f => f.Size), done = 0;
             foreach (var f in files)
