@@ -104,6 +104,8 @@ public sealed class InstallEngine
         try
         {
             using var zip = Payload.OpenZip(request.SetupExePath, request.Payload);
+            Stream Open(string entry) =>
+                zip.GetEntry(entry)?.Open() ?? throw new InvalidDataException("Entrada ausente no pacote: " + entry);
 
             var files = m.Files.Where(f => IsSelected(f.Component, request.Components)).ToList();
             long total = files.Sum(f => f.Size), done = 0;
@@ -115,7 +117,7 @@ public sealed class InstallEngine
                 if (!(f.OnlyIfNotExists && File.Exists(dest)) && Attempt(dest, () =>
                     {
                         CreateDir(Path.GetDirectoryName(dest)!, log);
-                        using (var src = zip.GetEntry(f.Entry)?.Open() ?? throw new InvalidDataException("Entrada ausente no pacote: " + f.Entry))
+                        using (var src = Open(f.Entry))
                         using (var dst = new FileStream(dest, FileMode.Create, FileAccess.Write, FileShare.None))
                             Copy(src, dst, ct);
                         File.SetLastWriteTimeUtc(dest, f.ModifiedUtc);
@@ -137,7 +139,7 @@ public sealed class InstallEngine
                 var ico = Path.Combine(app, "unins000.ico");
                 if (m.HasIcon && Attempt(ico, () =>
                     {
-                        using var src = zip.GetEntry("icon.ico")?.Open() ?? throw new InvalidDataException("Entrada ausente no pacote: icon.ico");
+                        using var src = Open("icon.ico");
                         using var dst = File.Create(ico);
                         src.CopyTo(dst);
                     }))
