@@ -91,6 +91,7 @@ public class CompileTests
     [Theory]
     [InlineData("bin\\app.pdb", "*.pdb", true)]
     [InlineData("obj\\Debug\\a.dll", "obj", true)]
+    [InlineData("lib\\debug.log", "debug.log", true)]
     [InlineData("obj\\Debug\\a.dll", "\\obj\\Debug\\*.dll", true)]
     [InlineData("src\\obj.cs", "obj", false)]
     [InlineData("src\\a.dll", "obj\\*.dll", false)]

@@ -279,8 +279,8 @@ public static class SetupCompiler
     public static bool IsExcluded(string rel, string[] masks)
     {
         if (masks.Length == 0) return false;
-        string name = Path.GetFileName(rel);
         var comps = rel.Split('\\');
+        string name = comps[^1];
         foreach (var raw in masks)
         {
             // Backslashes at the edges are trimmed, so "\obj\" behaves like "obj".
