@@ -81,12 +81,17 @@ public static class Payload
     /// próprio, sem copiá-la para outro lugar.</summary>
     public static ZipArchive OpenZip(string exePath, Info info)
     {
-        // Not disposed here: OffsetStream owns this handle and ZipArchive owns the OffsetStream,
-        // so disposing the archive closes the file. The buffer is 64 KB.
+        // Disposed here only when the ZIP region cannot be opened as an archive; otherwise
+        // OffsetStream owns this handle and ZipArchive owns the OffsetStream, so disposing the
+        // archive closes the file. The buffer is 64 KB.
         var fs = new FileStream(exePath, FileMode.Open, FileAccess.Read,
             FileShare.ReadWrite | FileShare.Delete, 64 << 10);
-        return new ZipArchive(new OffsetStream(fs, info.ZipOffset, info.ZipLength, ownsBase: true),
-            ZipArchiveMode.Read, leaveOpen: false);
+        try
+        {
+            return new ZipArchive(new OffsetStream(fs, info.ZipOffset, info.ZipLength, ownsBase: true),
+                ZipArchiveMode.Read, leaveOpen: false);
+        }
+        catch { fs.Dispose(); throw; }
     }
 
     /// <summary>Copia só o stub (sem ZIP nem manifesto) para dest.</summary>
