@@ -8,10 +8,8 @@
  * language chooser is cancelled, and 3 for a failed silent install.
  */
 using System.IO;
-using System.IO.Compression;
 using System.Windows.Media.Imaging;
 using System.Text.Json;
-using System.Threading;
 
 using BelvoLix.Core.Model;
 using BelvoLix.Core.Packaging;

@@ -6,7 +6,6 @@
  * column that matches Lang and fills in {0}/{1} placeholders from its arguments. Use must run
  * before the first T call to get anything but English, because Lang starts as en.
  */
-using System.Collections.Generic;
 using System.Globalization;
 
 namespace BelvoLix.Stub;

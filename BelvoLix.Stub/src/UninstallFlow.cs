@@ -7,12 +7,8 @@
  * UninstallEngine with or without a progress window and reports the result. On every exit it
  * queues a delayed cmd.exe job that deletes the temporary folder.
  */
-using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
-using System.Windows;
 using System.Windows.Media.Imaging;
 using BelvoLix.Core.Runtime;
 

@@ -9,7 +9,6 @@
  * OnClosing asks before closing.
  */
 using System.IO;
-using System.Linq;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;

@@ -2,8 +2,6 @@
  * The compile job end to end (project in, setup.exe out, read back through Payload) and the rules
  * it rests on: validation, duplicate destinations, exclusion masks and license decoding.
  */
-using System.Text;
-using BelvoLix.Core.Model;
 using BelvoLix.Core.Packaging;
 
 namespace BelvoLix.Tests;

@@ -3,9 +3,6 @@
  * summarizing output path, file count, sizes, elapsed time and warnings, and the options naming
  * where output goes.
  */
-using System.IO.Compression;
-using System.Security.Cryptography;
-using BelvoLix.Core.Model;
 
 namespace BelvoLix.Core.Packaging;
 

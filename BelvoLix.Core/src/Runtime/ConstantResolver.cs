@@ -1,6 +1,5 @@
 using System.Text.RegularExpressions;
 using BelvoLix.Core.Model;
-using BelvoLix.Core.Packaging;
 
 namespace BelvoLix.Core.Runtime;
 
@@ -87,7 +86,7 @@ public sealed partial class ConstantResolver
 
     /// <summary>Variáveis do projeto ({AppName}, {AppVersion}, ...) nos textos
     /// (mensagens de Code etc.). Fora dessa lista, deixa o texto como está.</summary>
-    public static string ExpandProjectVars(string? s, BelvoLix.Core.Model.SetupProject p)
+    public static string ExpandProjectVars(string? s, SetupProject p)
     {
         if (string.IsNullOrEmpty(s)) return s ?? "";
         return ProjVarRx().Replace(s, m => m.Groups[1].Value.ToLowerInvariant() switch

@@ -4,7 +4,6 @@
  * entry and runs, asking OnError what to do with each write that fails.
  */
 using System.Diagnostics;
-using Microsoft.Win32;
 using BelvoLix.Core.Model;
 using BelvoLix.Core.Packaging;
 
