@@ -99,10 +99,10 @@ public static class SetupCompiler
         // Any compression value not listed, including the default, maps to Optimal.
         var level = p.Compression switch
         {
-            PackCompression.Maximum => System.IO.Compression.CompressionLevel.SmallestSize,
-            PackCompression.Fast => System.IO.Compression.CompressionLevel.Fastest,
-            PackCompression.None => System.IO.Compression.CompressionLevel.NoCompression,
-            _ => System.IO.Compression.CompressionLevel.Optimal,
+            PackCompression.Maximum => CompressionLevel.SmallestSize,
+            PackCompression.Fast => CompressionLevel.Fastest,
+            PackCompression.None => CompressionLevel.NoCompression,
+            _ => CompressionLevel.Optimal,
         };
 
         try

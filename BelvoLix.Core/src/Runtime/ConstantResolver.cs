@@ -55,14 +55,14 @@ public sealed partial class ConstantResolver
     public string Expand(string? s)
     {
         if (string.IsNullOrEmpty(s)) return s ?? "";
-        for (int pass = 0; pass < 4 && s!.Contains('{'); pass++)
+        for (int pass = 0; pass < 4 && s.Contains('{'); pass++)
         {
-            var next = ConstRx().Replace(s!, m =>
+            var next = ConstRx().Replace(s, m =>
                 _map.TryGetValue(m.Groups[1].Value, out var v) ? v : m.Value);
             if (next == s) break;
             s = next;
         }
-        return s!;
+        return s;
     }
 
     /// <summary>Caminho de arquivo: expande e torna relativos à pasta do programa.</summary>
