@@ -233,6 +233,7 @@ public static class SetupFlow
     private const uint MB_YESNOCANCEL = 0x3;
     private const uint MB_ICONWARNING = 0x30;
     private const int IDCANCEL = 2;
+    private const int IDYES = 6;
     private const int IDNO = 7;
 
     /// <summary>Fecha os programas do diretório (pergunta). true = pode seguir.</summary>
@@ -247,7 +248,7 @@ public static class SetupFlow
             // The list shows each program's file name once, even when several processes share the
             // same name.
             var names = string.Join("\n", running.Select(r => "• " + Path.GetFileName(r.Path)).Distinct());
-            var r = Ui.Box(Strings.T("AppsRunning", names), MB_YESNOCANCEL | MB_ICONWARNING, 6);
+            var r = Ui.Box(Strings.T("AppsRunning", names), MB_YESNOCANCEL | MB_ICONWARNING, IDYES);
             if (r == IDCANCEL) return false;
             // Yes falls through to closing the programs, No continues without closing them, and
             // Cancel tells the caller to stop.
