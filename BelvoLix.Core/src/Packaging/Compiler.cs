@@ -20,8 +20,8 @@ public sealed class CompileOptions
     public string? OutputDir { get; init; }
     public string? OutputName { get; init; }
     /// <summary>
-    /// Optional; null leaves the stub location unset.
+    /// Optional; null leaves the search to StubLocator (BELVOLIX_STUBS, then "stubs").
     /// </summary>
-    public string? StubDirectory { get; init; }        // onde está o setup.exe
+    public string? StubDirectory { get; init; }        // pasta dos stubs
     public string? AppVersion { get; init; }
 }
