@@ -132,14 +132,14 @@ public static class SetupCompiler
                         // ZIP timestamps use the DOS date format in local time, so dates are
                         // converted and clamped to its 1980–2107 range.
                         entry.LastWriteTime = ClampZipDate(f.ModifiedUtc.ToLocalTime());
-                        using (var src = entry.Open())
+                        using (var dst = entry.Open())
                         using (var fs = new FileStream(f.Source, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 64 * 1024))
                         {
                             int n;
                             while ((n = fs.Read(buf, 0, buf.Length)) > 0)
                             {
                                 ct.ThrowIfCancellationRequested();
-                                src.Write(buf, 0, n);
+                                dst.Write(buf, 0, n);
                                 done += n;
                                 // Progress is the fraction of uncompressed bytes read: 30 MB of
                                 // 120 MB reports 0.25. A total of zero, meaning only empty files,
@@ -153,9 +153,9 @@ public static class SetupCompiler
                     // set in the manifest earlier.
                     if (iconPath != null)
                     {
-                        using var src = zip.CreateEntry("icon.ico", level).Open();
+                        using var dst = zip.CreateEntry("icon.ico", level).Open();
                         using var fs = File.OpenRead(iconPath);
-                        fs.CopyTo(src);
+                        fs.CopyTo(dst);
                     }
                 }
 
